@@ -599,7 +599,8 @@ namespace CourierUpdater
             Full,
             Filestore,
             Application,
-            DBFile
+            DBFile,
+            allServiceFilesOnly
             }
         }
     }
