@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using System.Xml;
+using Xunit;
+
+namespace CourierUpdater.Tests
+{
+    public class UpdaterTests
+    {
+        private static Dictionary<string, string> Files(string exe)
+        {
+            return new Dictionary<string, string>
+            {
+                { "CourierNET.exe", exe },
+                { "ServiceFiles/updaterscript.txt", "" }
+            };
+        }
+
+        [Fact]
+        public void UpdateInstallsPackagesInOrderAfterBackup()
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                Dictionary<string, string> first = Files("exe 1.0.1.0");
+                first.Add("updateSettings.xml", "<Settings><OnlineService UpdateUrl=\"http://localhost/upd\" /></Settings>");
+                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", "trusted", false, first);
+                pf.AddPackage("1.0.2.0", "1.0.1.0", "1.0.1.0", "trusted", false, Files("exe 1.0.2.0"));
+                Updater.IsUpdateSucceeded = false;
+                using (Form1 form = new Form1())
+                {
+                    form.Show();
+                    List<string> states = new List<string>();
+                    form.currUpdateLabel.TextChanged += (s, e) => states.Add(form.currUpdateLabel.Text);
+                    Updater updater = pf.NewUpdater(form);
+
+                    updater.run();
+                    while (updater.updateThread.IsAlive)
+                    {
+                        Application.DoEvents();
+                    }
+                    Application.DoEvents();
+
+                    Assert.Equal("Обновление успешно завершено", form.MainLabel.Text);
+                    Assert.Equal("OK", form.updateButton.Text);
+                    Assert.True(form.updateButton.Enabled);
+                    Assert.Contains(states, s => s.StartsWith("Распаковка: CourierNET.exe "));
+                }
+                Assert.Equal("1.0.2.0", pf.Version);
+                Assert.Equal("exe 1.0.2.0", File.ReadAllText("Courier.NET.exe"));
+                Assert.False(File.Exists("CourierNET.exe"));
+                Assert.Single(Directory.GetFiles("backup", "backup_application_*.7z"));
+                Assert.Contains("UpdateUrl=\"http://localhost/upd\"", File.ReadAllText("config/settings.xml"));
+                Assert.False(File.Exists("updateSettings.xml"));
+            }
+        }
+
+        [Fact]
+        public void LegacySignatureInstallsLikeAPkcs7One()
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", "trusted", true, Files("legacy"));
+                Updater updater = pf.NewUpdater();
+
+                Assert.True(updater.checkUpdateFiles());
+                Assert.Equal("1.0.1.0", pf.Version);
+                Assert.Equal("legacy", File.ReadAllText("Courier.NET.exe"));
+            }
+        }
+
+        [Theory]
+        [InlineData("untrusted", "не найден в списке доверенных сертификатов")]
+        [InlineData("legacy-other-content", "")]
+        [InlineData("pkcs7-other-content", "")]
+        [InlineData("entry-outside", "Недопустимый путь файла в архиве: ../escaped.exe")]
+        public void PackageIsRefusedAndVersionStays(string kind, string message)
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                Dictionary<string, string> files = Files("bad");
+                string other = kind.EndsWith("other-content") ? "other content" : null;
+                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", kind == "untrusted" ? "intruder" : "trusted", kind.StartsWith("legacy"), files, other);
+                if (kind == "entry-outside")
+                {
+                    // The inner archive gets an entry that resolves to the folder above the program's.
+                    string package = Path.GetFullPath(Directory.GetFiles("update")[0]);
+                    string work = Path.Combine(pf.Dir, "work");
+                    ProgramFolder.Run("7zz", "x -bso0 -o\"" + work + "\" \"" + package + "\"", pf.Dir);
+                    ProgramFolder.Run("7zz", "rn -bso0 inner.7z CourierNET.exe ../escaped.exe", work);
+                    File.Delete(Path.Combine(work, "inner.7z.sgn"));
+                    File.Delete(package);
+                    ProgramFolder.Run("openssl", "cms -sign -binary -in \"" + work + "/inner.7z\" -signer trusted.pem -inkey trusted.key -outform DER -out \"" + work + "/inner.7z.sgn\"",
+                        Path.Combine(Path.GetTempPath(), "courier-tests-certs"));
+                    ProgramFolder.Run("7zz", "a -bso0 \"" + package + "\" inner.7z inner.7z.sgn", work);
+                    Directory.Delete(work, true);
+                }
+                ProgramFolder.Cert("intruder");
+                Updater updater = pf.NewUpdater();
+
+                Exception e = Assert.ThrowsAny<Exception>(() => updater.checkUpdateFiles());
+                Assert.Contains(message, e.Message + e.InnerException?.Message);
+                Assert.Equal("1.0.0.0", pf.Version);
+                Assert.False(Directory.Exists("ServiceFiles"));
+                Assert.False(File.Exists(Path.Combine(pf.Dir, "..", "escaped.exe")));
+            }
+        }
+
+        [Fact]
+        public void NoPackageSuitsTheCurrentVersion()
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                pf.AddPackage("1.0.0.0", "0.9.0.0", "1.0.0.0", "trusted", false, Files("old"));
+                pf.AddPackage("1.0.3.0", "1.0.2.0", "1.0.2.0", "trusted", false, Files("too new"));
+                Updater updater = pf.NewUpdater();
+
+                Assert.False(updater.checkUpdateFiles());
+                Assert.Equal("1.0.0.0", pf.Version);
+            }
+        }
+
+        [Fact]
+        public void UpdatesAreSortedByVersionNotText()
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                foreach (string name in new[] { "update_courier_1.10.0.0_1.0.0.0_1.9.0.0.7z", "update_courier_1.9.0.0_1.0.0.0_1.0.0.0.7z", "update_courier_1.0.0.0_1.0.0.0_1.0.0.0.7z", "update_other_2.0.0.0_1.0.0.0_1.0.0.0.7z" })
+                {
+                    File.WriteAllText(Path.Combine("update", name), "");
+                }
+                Updater updater = pf.NewUpdater();
+
+                List<Updater.UpdateInfo> updates = updater.getUpdates(new Version("1.0.0.0"));
+
+                Assert.Equal(new[] { "1.9.0.0", "1.10.0.0" }, updates.ConvertAll(u => u.version).ToArray());
+            }
+        }
+    }
+}
