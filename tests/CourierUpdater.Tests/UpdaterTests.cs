@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using Xunit;
@@ -34,6 +35,9 @@ namespace CourierUpdater.Tests
                     List<string> states = new List<string>();
                     form.currUpdateLabel.TextChanged += (s, e) => states.Add(form.currUpdateLabel.Text);
                     Updater updater = pf.NewUpdater(form);
+                    // An error box would hold the test: it is closed, and the run ends as failed.
+                    Timer closer = new Timer { Interval = 500, Enabled = true };
+                    closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
 
                     updater.run();
                     while (updater.updateThread.IsAlive)
