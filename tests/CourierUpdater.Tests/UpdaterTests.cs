@@ -76,8 +76,8 @@ namespace CourierUpdater.Tests
 
         [Theory]
         [InlineData("untrusted", "не найден в списке доверенных сертификатов")]
-        [InlineData("legacy-other-content", "")]
-        [InlineData("pkcs7-other-content", "")]
+        [InlineData("legacy-other-content", "The hash value is not correct")]
+        [InlineData("pkcs7-other-content", "The hash value is not correct")]
         [InlineData("entry-outside", "Недопустимый путь файла в архиве: ../escaped.exe")]
         public void PackageIsRefusedAndVersionStays(string kind, string message)
         {
