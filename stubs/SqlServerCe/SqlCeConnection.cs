@@ -42,9 +42,9 @@ namespace System.Data.SqlServerCe
             return builder.TryGetValue("Data Source", out dataSource) ? (string)dataSource : "";
         }
 
-        public override string Database { get { return ""; } }
+        public override string Database { get { return Sqlite.Database; } }
         public override string DataSource { get { return DataSourceOf(connectionString); } }
-        public override string ServerVersion { get { return "4.0.0.0"; } }
+        public override string ServerVersion { get { return Sqlite.ServerVersion; } }
         public override ConnectionState State { get { return Sqlite.State; } }
 
         public override void Open()
