@@ -1,5 +1,4 @@
 using System;
-using System.Data.Common;
 using System.Data.SqlServerCe;
 using System.IO;
 
@@ -13,9 +12,11 @@ namespace Courier.NET.DB
         /// </summary>
         public static void UpgradeTo40IfNecessary(string connectionString)
         {
-            DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
-            builder.ConnectionString = connectionString;
-            string file = builder["Data Source"].ToString();
+            string file;
+            using (SqlCeConnection conn = new SqlCeConnection(connectionString))
+            {
+                file = conn.DataSource;
+            }
 
             int stamp;
             using (BinaryReader reader = new BinaryReader(File.OpenRead(file)))
