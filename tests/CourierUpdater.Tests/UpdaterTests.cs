@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace CourierUpdater.Tests
 {
@@ -36,15 +39,16 @@ namespace CourierUpdater.Tests
                     form.currUpdateLabel.TextChanged += (s, e) => states.Add(form.currUpdateLabel.Text);
                     Updater updater = pf.NewUpdater(form);
                     // An error box would hold the test: it is closed, and the run ends as failed.
-                    Timer closer = new Timer { Interval = 500, Enabled = true };
-                    closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
-
-                    updater.run();
-                    while (updater.updateThread.IsAlive)
+                    using (Timer closer = new Timer { Interval = 500, Enabled = true })
                     {
+                        closer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
+                        updater.run();
+                        while (updater.updateThread.IsAlive)
+                        {
+                            Application.DoEvents();
+                        }
                         Application.DoEvents();
                     }
-                    Application.DoEvents();
 
                     Assert.Equal("Обновление успешно завершено", form.MainLabel.Text);
                     Assert.Equal("OK", form.updateButton.Text);
@@ -139,6 +143,125 @@ namespace CourierUpdater.Tests
                 List<Updater.UpdateInfo> updates = updater.getUpdates(new Version("1.0.0.0"));
 
                 Assert.Equal(new[] { "1.9.0.0", "1.10.0.0" }, updates.ConvertAll(u => u.version).ToArray());
+            }
+        }
+
+        [Fact]
+        public void NewUpdaterFileStopsTheChainForARestart()
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                Dictionary<string, string> first = Files("exe 1.0.1.0");
+                first.Add("CourierUpdater.ex_", "new updater");
+                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", "trusted", false, first);
+                pf.AddPackage("1.0.2.0", "1.0.1.0", "1.0.1.0", "trusted", false, Files("exe 1.0.2.0"));
+                Updater updater = pf.NewUpdater();
+
+                Assert.True(updater.checkUpdateFiles());
+                Assert.False(updater.restartNeeded);
+                // The next pass of run() rereads the version; the new updater must install the rest.
+                updater.readProductInfo();
+                Assert.False(updater.checkUpdateFiles());
+                Assert.True(updater.restartNeeded);
+                Assert.Equal("1.0.1.0", pf.Version);
+                Assert.Equal("exe 1.0.1.0", File.ReadAllText("Courier.NET.exe"));
+            }
+        }
+
+        [Fact]
+        public void ClosingTheFormAbortsTheRunningUpdate()
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                Dictionary<string, string> files = Files("exe 1.0.1.0");
+                files["ServiceFiles/updaterscript.txt"] = "[COMMAND] long.sh";
+                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", "trusted", false, files);
+                File.WriteAllText("long.sh", "#!/bin/sh\necho > started.txt\nsleep 3\n");
+                ProgramFolder.Run("chmod", "+x long.sh", pf.Dir);
+                Updater.IsUpdateSucceeded = false;
+                Form1 form = new Form1();
+                // Form1 runs its own updater; it is pointed at this folder as a start from it would.
+                Updater updater = (Updater)typeof(Form1).GetField("updater", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                updater.ProgramDirectory = pf.Dir;
+                updater.UpdateFolder = Path.Combine(pf.Dir, "update");
+                form.Show();
+
+                form.updateButton.PerformClick();
+                while (!File.Exists("started.txt"))
+                {
+                    Application.DoEvents();
+                }
+                form.Close();
+
+                Assert.Equal("Установка обновлений прервана!", form.MainLabel.Text);
+                // Under Mono the abort lands only once the command ends, if at all.
+                Assert.True(updater.updateThread.ThreadState.HasFlag(ThreadState.AbortRequested));
+                Assert.Equal("1.0.0.0", pf.Version);
+            }
+        }
+
+        [Theory]
+        [InlineData("main file", "закройте основное приложение Courier.NET.exe")]
+        [InlineData("mutex", "закройте основное приложение Courier.NET.exe")]
+        [InlineData("CheckFileAccessList", "захватившее файл courier.sdf")]
+        public void WaitingForTheMainProgramAsksUntilItIsFree(string held, string message)
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                string attribute = held == "mutex" ? " mainAppMutexName=\"courier-tests-mutex\"" : held == "CheckFileAccessList" ? " CheckFileAccessList=\"checklist.xml, courier.sdf\"" : "";
+                File.WriteAllText(Updater.SETTINGS_FILE, File.ReadAllText(Updater.SETTINGS_FILE).Replace(" mainFileName=", attribute + " mainFileName="));
+                Updater updater = pf.NewUpdater();
+                Action release;
+                if (held == "mutex")
+                {
+                    ManualResetEvent taken = new ManualResetEvent(false);
+                    ManualResetEvent free = new ManualResetEvent(false);
+                    Thread owner = new Thread(() =>
+                    {
+                        using (Mutex mutex = new Mutex(true, "courier-tests-mutex"))
+                        {
+                            taken.Set();
+                            free.WaitOne();
+                            mutex.ReleaseMutex();
+                        }
+                    });
+                    owner.Start();
+                    taken.WaitOne();
+                    release = () => { free.Set(); owner.Join(); };
+                }
+                else
+                {
+                    release = new FileStream(held == "main file" ? "Courier.NET.exe" : "courier.sdf", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None).Dispose;
+                }
+                string log = Path.Combine(Application.StartupPath, "logs", "updater.log");
+                long logLength = new FileInfo(log).Length;
+                List<Form> boxes = new List<Form>();
+
+                using (Timer answer = new Timer { Interval = 200, Enabled = true })
+                {
+                    answer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Text == "Предупреждение" && !boxes.Contains(f)).ToList().ForEach(f =>
+                    {
+                        // A second box means that Cancel did not end the wait: letting go ends the test.
+                        if (boxes.Count > 0)
+                        {
+                            release();
+                        }
+                        boxes.Add(f);
+                        f.DialogResult = DialogResult.Cancel;
+                    });
+                    Exception e1 = Assert.ThrowsAny<Exception>(() => updater.waitForUpdatingApp());
+                    Assert.Equal("Обновляемая программа занята", e1.Message);
+                    Assert.Single(boxes);
+                    using (FileStream fs = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        fs.Seek(logLength, SeekOrigin.Begin);
+                        Assert.Contains(message, new StreamReader(fs).ReadToEnd());
+                    }
+
+                    release();
+                    updater.waitForUpdatingApp();
+                    Assert.Single(boxes);
+                }
             }
         }
     }
