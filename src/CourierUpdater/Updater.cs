@@ -113,11 +113,11 @@ namespace CourierUpdater
                         }
 
                         // If nothing applies on the very first pass, the user is told and the
-                        // thread exits. On later passes it just means everything has been
-                        // installed.
+                        // thread exits. On later passes, or when a restart is requested, the loop
+                        // just ends.
                         if (!checkUpdateFiles())
                         {
-                            if (first)
+                            if (first && !restartNeeded)
                             {
                                 Utils.showWarningBox("Не найдено подходящих обновлений!\r\nВозможно, они не скачаны, либо же Ваша версия ПО является актуальной.", MessageBoxButtons.OK);
                                 this.form.Invoke(new MethodInvoker(delegate()
@@ -243,14 +243,12 @@ namespace CourierUpdater
                 form.Invoke(new MethodInvoker(delegate()
                 {
                     form.currUpdateLabel.Text = s;
+                    if (form.WindowState != FormWindowState.Normal)
+                    {
+                        form.WindowState = FormWindowState.Normal;
+                    }
                     Application.DoEvents();
                 }));
-
-                // This is read and set outside Invoke, on the caller's thread.
-                if (form.WindowState != FormWindowState.Normal)
-                {
-                    form.WindowState = FormWindowState.Normal;
-                }
             }
             catch
             {
@@ -407,18 +405,6 @@ namespace CourierUpdater
 
                         CryptUtilsLegacy cryptLegacy = new CryptUtilsLegacy(Application.StartupPath + "\\tmp");
 
-                        // Сначала удаляем service files, чтобы не мешались, потом будут распакованы
-                        try
-                        {
-                            updateStateLabel("Удаление каталога ServiceFiles...");
-                            RennefenLogger.info("Удаление каталога ServiceFiles...");
-                            Directory.Delete(Path.Combine(ProgramDirectory, "ServiceFiles"), true);
-                        }
-                        catch
-                        {
-                            // Nothing to delete
-                        }
-
                         // The trusted list is a comma- or space-separated list of thumbprints,
                         // upper-cased so it compares with the signer's upper-cased thumbprint
                         // using ordinal Equals. A missing OnlineService node or attribute throws
@@ -439,9 +425,9 @@ namespace CourierUpdater
                         else
                         {
                             CryptUtils.checkSignature(File.ReadAllBytes(updateFile), File.ReadAllBytes(updateSignFile), out cms);
-                            // Only the first certificate in the signature's collection is compared
-                            // with the trusted list.
-                            updateThumbprint = cms.Certificates[0].Thumbprint;
+                            // The certificate of the signer, not any certificate carried in the
+                            // signature, is compared with the trusted list.
+                            updateThumbprint = cms.SignerInfos[0].Certificate.Thumbprint;
                         }
 
                         updateThumbprint = updateThumbprint.ToUpper();
@@ -470,6 +456,18 @@ namespace CourierUpdater
                             throw new Exception("Сертификат " + updateThumbprint + ", которым подписано обновление не найден в списке доверенных сертификатов!");
                         }
 
+
+                        // Сначала удаляем service files, чтобы не мешались, потом будут распакованы
+                        try
+                        {
+                            updateStateLabel("Удаление каталога ServiceFiles...");
+                            RennefenLogger.info("Удаление каталога ServiceFiles...");
+                            Directory.Delete(Path.Combine(ProgramDirectory, "ServiceFiles"), true);
+                        }
+                        catch
+                        {
+                            // Nothing to delete
+                        }
 
                         updateStateLabel("Распаковка архива...");
                         RennefenLogger.info("Распаковка архива...");
@@ -505,13 +503,11 @@ namespace CourierUpdater
                             RennefenLogger.warn("Не удалось удалить временный каталог: " + ex.Message);
                         }
 
-                        // When the update script reports failure, restartNeeded is cleared so the
-                        // outer loop in run() ends and the remaining packages are not installed.
+                        // When the update script reports failure, the exception ends run() with an
+                        // error and the remaining packages are not installed.
                         if (!copyFiles(update))
                         {
-                            MessageBox.Show(Form.ActiveForm, "Исполнение цепочки обновлений было прервано, причина должна была быть сообщена ранее.\r\nПродолжите исполнение скриптов после ее устранения!");
-                            restartNeeded = false;
-                            break;
+                            throw new Exception("Исполнение цепочки обновлений было прервано, причина должна была быть сообщена ранее.\r\nПродолжите исполнение скриптов после ее устранения!");
                         }
 
                         updatedHere = true;                        
@@ -855,7 +851,7 @@ namespace CourierUpdater
             }
 
             FileVersionInfo uFvi = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            UpdaterVersion = uFvi.ToString();
+            UpdaterVersion = uFvi.FileVersion;
 
             RennefenLogger.info("Текущая версия: " + CurrentVersion);
         }

@@ -94,10 +94,11 @@ namespace CourierUpdater.Tests
         /// <summary>
         /// update/update_courier_ver_min_max.7z: the files in an inner archive beside its signature
         /// by the named certificate (.sgn, or Base64 .sgn1 when legacy); signedContent, when given,
-        /// is signed instead of the inner archive.
+        /// is signed instead of the inner archive; the listed certificate, when given, is carried
+        /// in the signature too.
         /// </summary>
         public void AddPackage(string version, string min, string max, string signer, bool legacy,
-            Dictionary<string, string> files, string signedContent = null)
+            Dictionary<string, string> files, string signedContent = null, string listed = null)
         {
             string work = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             string inner = Path.Combine(work, "inner");
@@ -118,7 +119,7 @@ namespace CourierUpdater.Tests
                 File.WriteAllText(toSign, signedContent);
             }
             string sign = Path.Combine(work, "inner.7z.sgn");
-            Run("openssl", "cms -sign -binary -in \"" + toSign + "\" -signer " + signer + ".pem -inkey " + signer + ".key -outform DER -out \"" + sign + "\"", CertDir);
+            Run("openssl", "cms -sign -binary -in \"" + toSign + "\" -signer " + signer + ".pem -inkey " + signer + ".key" + (listed == null ? "" : " -certfile " + listed + ".pem") + " -outform DER -out \"" + sign + "\"", CertDir);
             if (legacy)
             {
                 File.WriteAllText(archive + ".sgn1", Convert.ToBase64String(File.ReadAllBytes(sign), Base64FormattingOptions.InsertLineBreaks));

@@ -80,6 +80,8 @@ namespace CourierUpdater.Tests
 
         [Theory]
         [InlineData("untrusted", "не найден в списке доверенных сертификатов")]
+        // The trusted certificate comes first in the signature's collection (its shorter DER sorts first).
+        [InlineData("untrusted, trusted listed", "не найден в списке доверенных сертификатов")]
         [InlineData("legacy-other-content", "The hash value is not correct")]
         [InlineData("pkcs7-other-content", "The hash value is not correct")]
         [InlineData("entry-outside", "Недопустимый путь файла в архиве: ../escaped.exe")]
@@ -89,7 +91,8 @@ namespace CourierUpdater.Tests
             {
                 Dictionary<string, string> files = Files("bad");
                 string other = kind.EndsWith("other-content") ? "other content" : null;
-                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", kind == "untrusted" ? "intruder" : "trusted", kind.StartsWith("legacy"), files, other);
+                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", kind.StartsWith("untrusted") ? "intruder" : "trusted", kind.StartsWith("legacy"), files, other,
+                    kind.EndsWith("listed") ? "trusted" : null);
                 if (kind == "entry-outside")
                 {
                     // The inner archive gets an entry that resolves to the folder above the program's.
@@ -165,6 +168,42 @@ namespace CourierUpdater.Tests
                 Assert.True(updater.restartNeeded);
                 Assert.Equal("1.0.1.0", pf.Version);
                 Assert.Equal("exe 1.0.1.0", File.ReadAllText("Courier.NET.exe"));
+            }
+        }
+
+        [Fact]
+        public void NewUpdaterFileFoundOnTheFirstPassRestarts()
+        {
+            using (ProgramFolder pf = new ProgramFolder())
+            {
+                pf.AddPackage("1.0.1.0", "1.0.0.0", "1.0.0.0", "trusted", false, Files("exe 1.0.1.0"));
+                File.WriteAllText("CourierUpdater.ex_", "new updater");
+                using (Form1 form = new Form1())
+                {
+                    form.Show();
+                    Updater updater = pf.NewUpdater(form);
+                    List<Form> boxes = new List<Form>();
+                    // After its box the restart would end this process: the update is stopped at the first box.
+                    using (Timer answer = new Timer { Interval = 200, Enabled = true })
+                    {
+                        answer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form && boxes.Count == 0).ToList().ForEach(f =>
+                        {
+                            boxes.Add(f);
+                            updater.updateThread.Abort();
+                        });
+                        updater.run();
+                        DateTime end = DateTime.Now.AddSeconds(10);
+                        while (updater.updateThread.IsAlive && DateTime.Now < end)
+                        {
+                            Application.DoEvents();
+                        }
+                    }
+                    boxes.ForEach(f => f.Close());
+
+                    // The restart's box has no caption; the "no updates found" warning has one.
+                    Assert.Equal("", boxes.Single().Text);
+                }
+                Assert.Equal("1.0.0.0", pf.Version);
             }
         }
 
