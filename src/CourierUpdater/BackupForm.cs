@@ -151,7 +151,11 @@ namespace CourierUpdater
                         }
                         Application.Exit();
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        RennefenLogger.error("Ошибка завершения резервного копирования", ex);
+                        Application.Exit();
+                    }
                 });
             th.SetApartmentState(ApartmentState.STA);
             th.Start();

@@ -31,9 +31,11 @@ namespace CourierUpdater
                         return true;
                         }
                     }
-                catch (Exception)
+                catch (Exception e)
                     {
-                    //считаем, что это блокировка файла, т.е. exception ловим
+                    //блокировкой файла считаем только IOException, кроме ненайденного каталога
+                    if (!(e is IOException) || e is DirectoryNotFoundException)
+                        return false;
                     }
                 // A timeout of 0 retries every 100 ms with no limit. A negative timeout gives up
                 // after the first failed attempt.
@@ -70,7 +72,7 @@ namespace CourierUpdater
             {
             try
                 {
-                Mutex localMutex = new Mutex(false, mainAppMutex);
+                using Mutex localMutex = new Mutex(false, mainAppMutex);
                 // If the named mutex cannot be taken within 100 ms, another process holds it, so
                 // the main program counts as running. If it is taken, it is released at once and
                 // the program counts as stopped.
@@ -321,7 +323,7 @@ namespace CourierUpdater
                 string dbfilepath = Environment.GetCommandLineArgs()[2];
                 files.Add(dbfilepath);
                 FileInfo fi = new FileInfo(dbfilepath);
-                totalUncompressedBackupSize += fi.Length;
+                totalUncompressedBackupSize = fi.Length;
                 }
             else
                 {

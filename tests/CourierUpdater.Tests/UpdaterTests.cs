@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
 using Xunit;
@@ -302,6 +303,15 @@ namespace CourierUpdater.Tests
                     Assert.Single(boxes);
                 }
             }
+        }
+
+        [Fact]
+        public void AFileInAMissingFolderIsNotWaitedForAsLocked()
+        {
+            Task<bool> wait = Task.Run(() => Utils.waitForLockedFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Courier.NET.exe")));
+
+            Assert.True(wait.Wait(3000));
+            Assert.False(wait.Result);
         }
     }
 }
