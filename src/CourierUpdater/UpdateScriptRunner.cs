@@ -115,7 +115,7 @@ namespace CourierUpdater
 						else if (line.StartsWith("[COMMAND]"))
 						{
 							//запускаем процесс
-							Process p = Process.Start(new ProcessStartInfo()
+							using Process p = Process.Start(new ProcessStartInfo()
 							{ 
 								FileName = Path.Combine(this.ProgramDirectory, striped), 
 								UseShellExecute = true 
@@ -403,8 +403,9 @@ namespace CourierUpdater
                 // directory.
                 file = Path.Combine(this.ProgramDirectory + Path.DirectorySeparatorChar + "ServiceFiles", f);
             }
-            // The count is checked only after the path is built, but before parts[1..3] are read.
-            if (parts.Length != 4 && parts.Length != 1) //не хватает параметров и конфиг от старого обновлени¤
+            // The count is checked only after the path is built, but before parts[1..3] are read;
+            // the one-part line of the old format is accepted only for "udc_" files.
+            if (parts.Length != 4 && !(parts.Length == 1 && Path.GetFileNameWithoutExtension(file).StartsWith(@"udc_"))) //не хватает параметров и конфиг от старого обновлени¤
             {
                 RennefenLogger.error(@"Строка содержит неверное число параметров! Невозможно добавить сертификат.");
                 return;
@@ -445,8 +446,6 @@ namespace CourierUpdater
                 RennefenLogger.info("Сертификат " + thumb + " не установлен в БД (это должен сделать пользователь с правами администратора БД)");
                 return;
             }
-            // A one-part line has already returned above for "udc_" files; a one-part line without
-            // that prefix fails here on parts[1].
             string email = parts[1].Trim();
             bool isCrypt = false;
             try

@@ -53,6 +53,8 @@ namespace CourierUpdater.Tests
                     "[INSTALLCERTFORABN] " + user.Thumbprint + ".cer;ivanov@example.org;true;sign",
                     "[INSTALLCERTFORABN] " + user.Thumbprint + ".cer;ivanov@example.org;false;sign2",
                     "[INSTALLCERTFORABN] " + user.Thumbprint + ".cer;nobody@example.org;true;sign",
+                    // The old one-part form is for "udc_" certificates only: this line is refused.
+                    "[INSTALLCERTFORABN] " + user.Thumbprint + ".cer",
                     "[INSTALLCERT] udc_" + intermediate.Thumbprint + ".cer",
                     "[COMMAND] hello.sh");
 
