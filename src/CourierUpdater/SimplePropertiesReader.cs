@@ -42,7 +42,9 @@ public class SimplePropertiesReader {
     }
 
     public static Dictionary<String, String> readProperties(String filename) {
-        return readProperties(File.OpenRead(filename), '=');
+        using (Stream stream = File.OpenRead(filename)) {
+            return readProperties(stream, '=');
+        }
     }
     
     /// <summary>

@@ -57,6 +57,8 @@ namespace CourierUpdater.Tests
                 Assert.True(Utils.backup(pf.Dir, Path.Combine(pf.Dir, "backup"), Utils.BackupType.Filestore, null));
                 Assert.Equal(new[] { "filestore/a/f.txt" }, Entries(Directory.GetFiles("elsewhere", "backup_filestore_*.7z").Single()));
                 Assert.False(Directory.Exists("backup"));
+                // backup.ini was closed after reading.
+                File.OpenWrite("backup.ini").Dispose();
             }
         }
     }

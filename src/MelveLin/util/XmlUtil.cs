@@ -262,7 +262,7 @@ public class XmlUtil {
     /// <returns>empty list if no errors (valid), else - list of errors</returns>
     public static List<String> xsdCheck(byte[] xmlFile, String xsdFile) {
         XmlSchemaSet schemas;
-        using (FileStream xsd = new FileStream(xsdFile, FileMode.Open)) {
+        using (FileStream xsd = new FileStream(xsdFile, FileMode.Open, FileAccess.Read)) {
             schemas = new XmlSchemaSet();
             bool isValidScheme = true;
             schemas.Add(XmlSchema.Read(xsd, delegate(object sender, ValidationEventArgs e) {
