@@ -149,13 +149,12 @@ namespace CourierUpdater
                         {
                             Process.Start(mu.MainFileName);
                         }
-                        Application.Exit();
                     }
                     catch (Exception ex)
                     {
                         RennefenLogger.error("Ошибка завершения резервного копирования", ex);
-                        Application.Exit();
                     }
+                    Application.Exit();
                 });
             th.SetApartmentState(ApartmentState.STA);
             th.Start();
