@@ -42,7 +42,7 @@ namespace CourierUpdater
         private XmlDocument settingsXml;
         XmlDocument checklistXml;
 
-        public List<string> CheckFileAccsessList { get; set; }
+        public List<string> CheckFileAccessList { get; set; }
 
         private List<UpdateInfo> updates;
 
@@ -614,7 +614,7 @@ namespace CourierUpdater
                 }
             }
 
-            foreach (string checkname in CheckFileAccsessList)
+            foreach (string checkname in CheckFileAccessList)
             {
                 string name = checkname.Trim();
                 // The length test uses the untrimmed entry, so an entry of only spaces still gets
@@ -805,11 +805,11 @@ namespace CourierUpdater
                 MainAppMutexName = "";
             }
 
-            CheckFileAccsessList = new List<string>();
+            CheckFileAccessList = new List<string>();
             if (productNode.Attributes["CheckFileAccessList"] != null)
             {
                 // Entries are not trimmed here; trimming happens when they are checked.
-                CheckFileAccsessList = new List<string>(productNode.Attributes["CheckFileAccessList"].Value.Split(",".ToCharArray()));
+                CheckFileAccessList = new List<string>(productNode.Attributes["CheckFileAccessList"].Value.Split(",".ToCharArray()));
             }
 
 
@@ -850,8 +850,7 @@ namespace CourierUpdater
                 throw new Exception("Не удалось прочитать текущую версию");
             }
 
-            FileVersionInfo uFvi = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            UpdaterVersion = uFvi.FileVersion;
+            UpdaterVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 
             RennefenLogger.info("Текущая версия: " + CurrentVersion);
         }
