@@ -58,10 +58,6 @@ namespace CourierUpdater
 		/// <returns>false, если выполнение sql-скрипта было прервано, иначе true</returns>
 		public bool run(string file)
 		{
-			// Always true here; failure paths either return false early or throw, so reaching the
-			// end means every line of the script was handled.
-			bool result = true;
-
 			//провер¤ем обновление Ѕƒ, получаем соединение с Ѕƒ
 			using (DbConnection conn = GetDBConnection())
 			{
@@ -132,7 +128,7 @@ namespace CourierUpdater
 						else if (line.StartsWith("[INSTALLCERTFORABN]"))
 						{
 							//устанавливаем сертификат абоненту (если сертификат промежуточный - устанавливаем в хранилище windows, если нет - и в Ѕƒ)
-							installCert2(striped, conn);
+							installCertForAbn(striped, conn);
 						}
 						else if (line.StartsWith("[MESSAGEBOX]"))
 						{
@@ -145,7 +141,8 @@ namespace CourierUpdater
 				}
 			}
 
-			return result;
+			// Reaching the end means every line of the script was handled.
+			return true;
 		}
 
 		/// <summary>
@@ -386,7 +383,7 @@ namespace CourierUpdater
         /// </summary>
         /// <param name="cmd">команда, параметры которой нужно обработать</param>
         /// <param name="con"> оннект</param>
-        private void installCert2(string cmd, DbConnection con)
+        private void installCertForAbn(string cmd, DbConnection con)
         {
             // Expected format: "file;email;cryptFlag;signRights", or the file name alone for
             // packages from older updates.
