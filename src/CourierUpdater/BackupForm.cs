@@ -32,7 +32,7 @@ namespace CourierUpdater
 
             if (this.DesignMode) { return; }
 
-            try { logoBox.Image = (Image)Utils.loadBitmapNoLock("./images/logosmall.png"); }
+            try { logoBox.Image = Utils.loadBitmapNoLock("./images/logosmall.png"); }
             catch { }
         }
 
@@ -102,27 +102,23 @@ namespace CourierUpdater
                         new EventHandler<ProgressEventArgs>(
                             (sender, e1) =>
                             {
-                                MethodInvoker mi = null;
                                 if (e1.PercentDone != percent)
                                 {
                                     percent = e1.PercentDone;
-                                    if (mi == null)
-                                    {
-                                        mi = () =>
+                                    this.Invoke(new MethodInvoker(
+                                        () =>
+                                        {
+                                            try
                                             {
-                                                try
+                                                if (progressBar1.Style != ProgressBarStyle.Continuous)
                                                 {
-                                                    if (progressBar1.Style != ProgressBarStyle.Continuous)
-                                                    {
-                                                        progressBar1.Style = ProgressBarStyle.Continuous;
-                                                    }
-                                                    progressBar1.Value = percent;
+                                                    progressBar1.Style = ProgressBarStyle.Continuous;
                                                 }
-                                                catch { }
-                                                SubactionLabel.Text = "Создание архива: " + e1.PercentDone + "%";
-                                            };
-                                    }
-                                    this.Invoke((Delegate)mi);
+                                                progressBar1.Value = percent;
+                                            }
+                                            catch { }
+                                            SubactionLabel.Text = "Создание архива: " + e1.PercentDone + "%";
+                                        }));
                                     Application.DoEvents();
                                 }
                             }
@@ -139,15 +135,15 @@ namespace CourierUpdater
 
                     try
                     {
-                        Updater mu = new Updater();
-                        mu.ProgramDirectory = Application.StartupPath;
-                        mu.UpdateFolder = Path.Combine(Application.StartupPath, "update");
-                        mu.readProductInfo();
+                        Updater updater = new Updater();
+                        updater.ProgramDirectory = Application.StartupPath;
+                        updater.UpdateFolder = Path.Combine(Application.StartupPath, "update");
+                        updater.readProductInfo();
 
                         MessageBox.Show("Создание резервной копии завершено!", "Информация", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         if (restartARM)
                         {
-                            Process.Start(mu.MainFileName);
+                            Process.Start(updater.MainFileName);
                         }
                     }
                     catch (Exception ex)
