@@ -21,12 +21,11 @@ namespace CourierUpdater
             {
             while (true)
                 {
-                FileStream fs = null;
                 try
                     {
                     // File.OpenWrite creates a missing file, so a path that does not exist returns
                     // true and leaves an empty file behind.
-                    using (fs = File.OpenWrite(file))
+                    using (FileStream fs = File.OpenWrite(file))
                         {
                         return true;
                         }
@@ -260,8 +259,7 @@ namespace CourierUpdater
                     {
                     // Both Null and Application produce an "application" archive without the file
                     // store.
-                    bool isFullBackup = (type == BackupType.Full);
-                    backType = isFullBackup ? "full" : "application";
+                    backType = type == BackupType.Full ? "full" : "application";
                     }
                 }
             SevenZipCompressor compressor = new SevenZipCompressor();
