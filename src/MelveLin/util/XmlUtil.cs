@@ -55,7 +55,7 @@ public class XmlUtil {
         int result = defaultValue;
         try
         {
-            result = int.Parse(node.Attributes[attrName].Value);
+            result = int.Parse(attribute.Value);
         }
         catch (Exception ex)
         { }
@@ -172,9 +172,7 @@ public class XmlUtil {
         stream.Position = 0;
 
         StreamReader reader = new StreamReader(stream, encoding);
-        String result = reader.ReadToEnd();
-
-        return result;
+        return reader.ReadToEnd();
     }
 
     public static XmlNode AppendNode(XmlNode node, String nodeName, String value) {
@@ -373,12 +371,11 @@ public class XmlUtil {
     }
 
     public static void CopyNode(XmlNode node1, String newNodeName, XmlNode parentNode) {
-        XmlDocument doc1 = node1.OwnerDocument;
         XmlDocument doc2 = parentNode.OwnerDocument;
         // The node is imported first, because nodes from another document cannot be appended
         // directly.
-        XmlNode ndCustomer = doc2.ImportNode(node1, true);
-        XmlNode newNode = RenameNode(ndCustomer, newNodeName);
+        XmlNode importedNode = doc2.ImportNode(node1, true);
+        XmlNode newNode = RenameNode(importedNode, newNodeName);
 
         parentNode.AppendChild(newNode);
     }

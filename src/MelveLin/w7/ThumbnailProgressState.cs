@@ -25,7 +25,7 @@ namespace MelveLin.w7
         }
 
     /// <summary>
-    /// Used by SetEprogressState. CAUTION: Flags are not additive! (NoProgress = 0 for example). 
+    /// Used by SetProgressState. CAUTION: Flags are not additive! (NoProgress = 0 for example). 
     /// </summary>
     [Flags]
     public enum ThumbnailProgressState
