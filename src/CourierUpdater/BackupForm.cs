@@ -53,7 +53,7 @@ namespace CourierUpdater
         public void readProductInfo()
         {
             XmlDocument doc = new XmlDocument();
-            doc.Load("config/settings.xml");
+            doc.Load(Updater.SETTINGS_FILE);
 
             XmlNode node = doc.SelectSingleNode("/Settings/ProductInfo");
             ProductName = node.Attributes["name"].Value;
@@ -97,7 +97,7 @@ namespace CourierUpdater
                 {
                     int percent = 0;
                     Utils.backup(Application.StartupPath,
-                        Path.Combine(Application.StartupPath, "backup"),
+                        Path.Combine(Application.StartupPath, Updater.BACKUPS_FOLDER),
                         backupType,
                         new EventHandler<ProgressEventArgs>(
                             (sender, e1) =>
