@@ -400,9 +400,10 @@ namespace CourierUpdater
                 // directory.
                 file = Path.Combine(this.ProgramDirectory + Path.DirectorySeparatorChar + "ServiceFiles", f);
             }
+            bool isIntermediate = Path.GetFileNameWithoutExtension(file).StartsWith(@"udc_");
             // The count is checked only after the path is built, but before parts[1..3] are read;
             // the one-part line of the old format is accepted only for "udc_" files.
-            if (parts.Length != 4 && !(parts.Length == 1 && Path.GetFileNameWithoutExtension(file).StartsWith(@"udc_"))) //не хватает параметров и конфиг от старого обновлени¤
+            if (parts.Length != 4 && !(parts.Length == 1 && isIntermediate)) //не хватает параметров и конфиг от старого обновлени¤
             {
                 RennefenLogger.error(@"Строка содержит неверное число параметров! Невозможно добавить сертификат.");
                 return;
@@ -429,7 +430,7 @@ namespace CourierUpdater
             }
             // Intermediate certificates only go into the Windows store and are never written to
             // the database.
-            if (Path.GetFileNameWithoutExtension(file).StartsWith(@"udc_"))
+            if (isIntermediate)
             {
                 installCert(file); //устанавливаем промежуточный сертификат, который породил Ѕƒ
                 RennefenLogger.info(@"===Установлен промежуточный сертификат, отпечаток: " + thumb + @"===");
